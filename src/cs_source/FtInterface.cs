@@ -120,7 +120,7 @@ namespace BootLoader
                     }
                 }
 
-                if (no_change == last)
+                if (no_change == last && last <= 1)   // nothing read on this poll
                     seq += 1;
                 else
                     seq = 0;
