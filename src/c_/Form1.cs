@@ -243,7 +243,6 @@ namespace pridabex
             }
 
             enumerator = flowLayoutPanel1.Controls.GetEnumerator();
-            tmpObj = enumerator.Current;
             this.Refresh();
 
 
@@ -289,6 +288,17 @@ namespace pridabex
 
 
                 hex_stream = openHex(m_hexFile);
+
+                string fileName = System.IO.Path.GetFileName(m_hexFile);
+                FWUpdate update = new FWUpdate();
+                if (update.setNewestFile(fileName) && update.isNewestFile(fileName)) {
+                    ftp_file = update.getNewestDecodedDataStream();
+                    if (ftp_file != null && update.isCrcOk()) {
+                        hex_stream = ftp_file;
+                        MessageBox.Show("Newer firmware found on the update server, it will be written: " + update.getFileName());
+                    }
+                }
+                update.Dispose();
             }
             else {
                 label1.Text = "File not found.";
@@ -305,7 +315,6 @@ namespace pridabex
             processRunning = 0; processFinished = 0; processWaiting = 0; processDone = 0;
 
             enumerator = flowLayoutPanel1.Controls.GetEnumerator();
-            tmp = enumerator.Current;
 
             while (enumerator.MoveNext()) {
                 tmp = enumerator.Current;

@@ -21,7 +21,9 @@ namespace pridabex
         int error;
 
         public FWUpdate() {
-            uri = "http://updates.example/update_test/";
+            uri = Environment.GetEnvironmentVariable("FWUPDATE_URI") ?? "http://updates.example/update_test/";
+            log = new System.IO.StreamWriter("fwupdate.log", true);
+            fileList = getFileList();
         }
 
 
@@ -173,6 +175,9 @@ namespace pridabex
                 error = 5;
                 return false;
             }
+
+            if (fileList == null)
+                return false;
 
             rangeIndex = 2;
             tmpVersion = 0;
