@@ -29,7 +29,7 @@ start)
     mono stubs/bin/UpdateServer.exe stubs/updates http://127.0.0.1:8088/update_test/ &
     server=$!
     trap 'kill $device $server' EXIT
-    while [ ! -e /dev/ttyUSB9 ]; do sleep 0.1; done
+    while [ ! -e /dev/ttyUSB9 ] && kill -0 $device; do sleep 0.1; done
     FWUPDATE_URI=http://127.0.0.1:8088/update_test/ $display env $preload mono src/bin/Debug/net48/Bootloader.exe
     ;;
 *)
