@@ -28,7 +28,7 @@ class UpdateServer
                     list.Append(Path.GetFileName(listed)).Append('\n');
                 body = Encoding.ASCII.GetBytes(list.ToString());
             }
-            else if (name.Length > 0 && File.Exists(file))
+            else if (File.Exists(file))
             {
                 body = File.ReadAllBytes(file);
             }
