@@ -24,5 +24,25 @@ namespace Tests
                 StandIns.Stop(device, link);
             }
         }
+
+        [Fact]
+        public void ReadsALoneByteAndCountsAFrameUpToItsEnd()
+        {
+            string link = "/dev/ttyUSB94";
+            var echo = StandIns.Serial(link, "cat");
+            try
+            {
+                FTInterface usb = new FTInterface(link);
+                usb.STWrite(new byte[] { 0x0F }, 1);
+                Assert.Equal(1, usb.STRead(100));
+                usb.STWrite(new byte[] { 0x0F, 0x05, 0x05, 0x04, 0x0F }, 5);     // a frame to its ETX after an escaped DLE, and a stray STX
+                Assert.Equal(4, usb.STRead(100));
+                usb.STClose();
+            }
+            finally
+            {
+                StandIns.Stop(echo, link);
+            }
+        }
     }
 }

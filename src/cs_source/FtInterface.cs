@@ -95,7 +95,7 @@ namespace BootLoader
                 System.Threading.Thread.Sleep(delay);
                 last = handle.BytesToRead;
 
-                if (last > 1)
+                if (last > 0)
                 {
                     count = Math.Min(this.handle.BytesToRead, Math.Min(buffer.Length, data.Length - total));
                     count = this.handle.Read(buffer, 0, count);
@@ -107,9 +107,9 @@ namespace BootLoader
                         // end of transmission: EOT not preceded by ENQ
                         if ((buffer[i] == 0x04) && (tmp) != 0x05)
                         {
-                            return count + total;
+                            return i + 1 + total;
                         }
-                        tmp = buffer[i];
+                        tmp = (tmp == 0x05) ? (byte)0x00 : buffer[i];    // an escaped byte escapes nothing
                     }
 
                     total += count;
@@ -120,7 +120,7 @@ namespace BootLoader
                     }
                 }
 
-                if (no_change == last && last <= 1)   // nothing read on this poll
+                if (no_change == last && last == 0)   // nothing read on this poll
                     seq += 1;
                 else
                     seq = 0;
