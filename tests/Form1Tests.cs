@@ -26,9 +26,11 @@ namespace Tests
             return file;
         }
 
-        // chooses the port, clicks Write Firmware and waits until the buttons come back; returns the status
-        static string Write(string link)
+        // chooses the port, clicks Write Firmware and waits until the buttons come back; returns the status,
+        // and whether the process was done when it first showed itself finished
+        static string Write(string link, out bool doneWhenFinished)
         {
+            bool? done = null;
             using (Form1 form = new Form1())
             {
                 form.Show();
@@ -42,12 +44,16 @@ namespace Tests
 
                 write.PerformClick();
                 Assert.False(write.Enabled);
+                ThreadBootComponent component = (ThreadBootComponent)form.Controls["flowLayoutPanel1"].Controls[0];
                 for (int i = 0; i < 1200 && !write.Enabled; i++)
                 {
                     Application.DoEvents();
                     Thread.Sleep(50);
+                    if (done == null && component.isFinished())
+                        done = component.isDone();
                 }
-                Control process = form.Controls["flowLayoutPanel1"].Controls[0].Controls["groupBox1"];
+                doneWhenFinished = done == true;
+                Control process = component.Controls["groupBox1"];
                 Assert.Equal(link, process.Controls["serial"].Text);
                 return process.Controls["status"].Text;
             }
@@ -92,7 +98,9 @@ namespace Tests
             var device = StandIns.Device(link, flashFile);
             try
             {
-                Assert.Equal("DONE", Write(link));
+                bool done;
+                Assert.Equal("DONE", Write(link, out done));
+                Assert.True(done);
             }
             finally
             {
@@ -114,7 +122,8 @@ namespace Tests
             var silent = StandIns.Serial(link, "dd of=/dev/null");
             try
             {
-                Assert.Equal("FAILED: 1", Write(link));
+                bool done;
+                Assert.Equal("FAILED: 1", Write(link, out done));
             }
             finally
             {

@@ -201,6 +201,7 @@ namespace pridabex
                     }
                 }
             }
+            done = (BOOT_STATE == 0);   // before finished, as the completed handler sets them
             finished = true;
         }
 
