@@ -473,8 +473,9 @@ namespace BootLoader
             catch (Exception e1)
             {
                 exp = e1;
+                check = 1;      // nothing compared: not verified
                 log(null, 0, "KONTROLA CHYBA ->");
-                log(tmp_packet, tmp_packet.Length, "KONTROLA CHYBA PRECTENO: ");
+                log(tmp_packet, (tmp_packet == null) ? 0 : tmp_packet.Length, "KONTROLA CHYBA PRECTENO: ");
                 tmp_packet = hex.getDATA();
                 log(tmp_packet, tmp_packet.Length, "KONTROLA CHYBA v DATA: ");
                 log(null, 0, "KONTROLA CHYBA EXCEPTION ->" + exp.Message);
@@ -693,7 +694,7 @@ namespace BootLoader
                         // Tady existuje KONTROLA
                         sec_index = sec_index + 1;
                     }
-                    previous = packet[I];
+                    previous = (previous == 0x05) ? (byte)0x00 : packet[I];   // an escaped byte escapes nothing
                 }
 
             }
@@ -736,7 +737,7 @@ namespace BootLoader
                 for (I = first_index; I < (length - 3); I++)
                 {
                     tmp_l = I;
-                    if ((packet[I] == 0x05) && (previous != 0x05))
+                    if (packet[I] == 0x05)   // DLE: the byte after it is data
                     {
                         I = I + 1;
                     }

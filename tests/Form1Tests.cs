@@ -108,7 +108,7 @@ namespace Tests
             }
 
             byte[] flash = File.ReadAllBytes(flashFile);
-            byte[] expected = { 0x81, 0xEF, 0x7E, 0xF0, 0x0F, 0x04, 0x05, 0xAA };    // the jump over the first four bytes
+            byte[] expected = { 0x81, 0xEF, 0x7E, 0xF0, 0x0F, 0x04, 0x05, 0x0F };    // the jump over the first four bytes
             Assert.Equal(expected, flash.Take(8));
             Assert.Equal(new byte[] { 0x01, 0x02, 0x03, 0x04, 0xFF }, flash.Skip(0x100).Take(5));
             Assert.Equal(new byte[] { 0x12, 0x34, 0x56, 0x78 }, flash.Skip(0xFCFC + 60).Take(4));  // the start packet

@@ -19,7 +19,7 @@ namespace Tests
             byte[] data = Parse(3840).getDATA();
 
             Assert.Equal(0x104, data.Length);                       // up to the end of the highest record
-            Assert.Equal(new byte[] { 0x81, 0xEF, 0x7E, 0xF0, 0x0F, 0x04, 0x05, 0xAA }, data.Take(8));
+            Assert.Equal(new byte[] { 0x81, 0xEF, 0x7E, 0xF0, 0x0F, 0x04, 0x05, 0x0F }, data.Take(8));
             Assert.All(data.Skip(0x10).Take(0xF0), b => Assert.Equal(0xFF, b));   // the gap between records
             Assert.Equal(new byte[] { 0x01, 0x02, 0x03, 0x04 }, data.Skip(0x100));
         }
@@ -48,7 +48,7 @@ namespace Tests
         }
 
         [Fact]
-        public void CountsTheMissesOverTheShorterOfImageAndReadBack()
+        public void CountsTheMissesAndTheBytesNotReadBack()
         {
             HexFile hex = Parse(3840);
             byte[] readBack = hex.getDATA().Concat(Enumerable.Repeat((byte)0xFF, 100)).ToArray();
@@ -57,7 +57,7 @@ namespace Tests
             readBack[5] = 0x00;
             readBack[0x103] = 0x00;
             Assert.Equal(2, hex.checkData(readBack, readBack.Length));
-            Assert.Equal(1, hex.checkData(readBack.Take(0x10).ToArray(), 0x10));
+            Assert.Equal(1 + 0x104 - 0x10, hex.checkData(readBack.Take(0x10).ToArray(), 0x10));   // bytes not read back are misses
         }
     }
 }

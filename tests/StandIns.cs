@@ -15,7 +15,7 @@ namespace Tests
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
 
         public const string Hex =
-            ":10000000123456780F0405AA5566778899AABBCC96\n" +
+            ":10000000123456780F04050F5566778899AABBCC31\n" +
             ":0401000001020304F1\n" +
             ":00000001FF\n";
 

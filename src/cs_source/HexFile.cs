@@ -179,6 +179,7 @@ namespace BootLoader
                 n = data.Length;
             else
                 n = DATA.Length;
+            misses = DATA.Length - n;   // image bytes not read back
 
             for (i = 0; i < n; i++)
                 if (DATA[i] != data[i])
