@@ -21,7 +21,7 @@ namespace pridabex
         int error;
 
         public FWUpdate() {
-            uri = Environment.GetEnvironmentVariable("FWUPDATE_URI") ?? "http://updates.example/update_test/";
+            uri = Environment.GetEnvironmentVariable("FWUPDATE_URI") ?? "https://updates.example/update_test/";
             log = new System.IO.StreamWriter("fwupdate.log", true);
             fileList = getFileList();
         }
