@@ -26,9 +26,8 @@ namespace Tests
             return file;
         }
 
-        // chooses the port, clicks Write Firmware and waits until the buttons come back; returns the status,
-        // and whether the process was done when it first showed itself finished
-        static string Write(string link, out bool doneWhenFinished)
+        // chooses the port, clicks Write Firmware and waits until the buttons come back; returns the status
+        static string Write(string link)
         {
             bool? done = null;
             using (Form1 form = new Form1())
@@ -52,9 +51,9 @@ namespace Tests
                     if (done == null && component.isFinished())
                         done = component.isDone();
                 }
-                doneWhenFinished = done == true;
                 Control process = component.Controls["groupBox1"];
                 Assert.Equal(link, process.Controls["serial"].Text);
+                Assert.Equal(process.Controls["status"].Text == "DONE", done);     // done already when it showed itself finished
                 return process.Controls["status"].Text;
             }
         }
@@ -98,9 +97,7 @@ namespace Tests
             var device = StandIns.Device(link, flashFile);
             try
             {
-                bool done;
-                Assert.Equal("DONE", Write(link, out done));
-                Assert.True(done);
+                Assert.Equal("DONE", Write(link));
             }
             finally
             {
@@ -122,8 +119,7 @@ namespace Tests
             var silent = StandIns.Serial(link, "dd of=/dev/null");
             try
             {
-                bool done;
-                Assert.Equal("FAILED: 1", Write(link, out done));
+                Assert.Equal("FAILED: 1", Write(link));
             }
             finally
             {
