@@ -1,11 +1,7 @@
 namespace BootLoader
 {
     using System;
-    using System.CodeDom.Compiler;
     using System.IO.Ports;
-    using System.Resources;
-    using System.Runtime.CompilerServices;
-    using System.Security.Permissions;
     using System.Threading;         // must use Thread.Sleep(ms)
 
     internal class FTInterface
@@ -77,8 +73,7 @@ namespace BootLoader
         public int STRead(int delay)
         {
             int i;
-            byte[] buffer = null;
-            buffer = new byte[0x10000];
+            byte[] buffer = new byte[0x10000];
             int count, total, last, seq;
             bool done=true;
 
@@ -86,8 +81,8 @@ namespace BootLoader
             seq = 0;            // number of polls without change
             last = 0;           // this iteration's number of bytes
 
-	        int no_change = 0;		// num bytes on prev iter
-	    	byte tmp=0x00;			// prev byte read from port
+	        int previous_last = 0;		// num bytes on prev iter
+	    	byte previous = 0x00;		// prev byte read from port
 
             done = true;
             while (done)
@@ -105,11 +100,11 @@ namespace BootLoader
                         data[i + total] = buffer[i];
 
                         // end of transmission: EOT not preceded by ENQ
-                        if ((buffer[i] == 0x04) && (tmp) != 0x05)
+                        if ((buffer[i] == 0x04) && previous != 0x05)
                         {
                             return i + 1 + total;
                         }
-                        tmp = (tmp == 0x05) ? (byte)0x00 : buffer[i];    // an escaped byte escapes nothing
+                        previous = (previous == 0x05) ? (byte)0x00 : buffer[i];    // an escaped byte escapes nothing
                     }
 
                     total += count;
@@ -120,12 +115,12 @@ namespace BootLoader
                     }
                 }
 
-                if (no_change == last && last == 0)   // nothing read on this poll
+                if (previous_last == last && last == 0)   // nothing read on this poll
                     seq += 1;
                 else
                     seq = 0;
 
-                no_change = last;        // look for a number of iters. w/o change & consider reception of packets done
+                previous_last = last;       // look for a number of iters. w/o change & consider reception of packets done
 
                 if (seq > 10)            // arbitrary cutoff for end of packets
                 {
@@ -139,21 +134,18 @@ namespace BootLoader
 
         public bool isConnected()
         {
-            bool flag = this.handle.IsOpen;
-            return flag;
+            return this.handle.IsOpen;
         }
 
         public int getStatus()
         {
-            int i = this.status;
-            return i;
+            return this.status;
         }
 
         public void STWrite(byte[] ptr, int count)
         {
             int i;
-            byte[] buffer = null;
-            buffer = new byte[0x2000];
+            byte[] buffer = new byte[0x2000];
             for (i = 0; i < 0x2000; i++)
             {
                 buffer[i] = 0;
@@ -210,8 +202,7 @@ namespace BootLoader
 
         public byte[] getData()
         {
-            byte[] buffer = this.data;
-            return buffer;
+            return this.data;
         }
     }
 }
