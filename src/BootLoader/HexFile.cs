@@ -1,10 +1,6 @@
 namespace BootLoader
 {
     using System;
-    using System.CodeDom.Compiler;
-    using System.Resources;
-    using System.Runtime.CompilerServices;
-    using System.Security.Permissions;
     using System.Windows.Forms;
     using System.Globalization;
     using System.IO;
@@ -30,7 +26,7 @@ namespace BootLoader
 
             for (int i = 0; i < this.MAX_ADDRESS; i++)      // put a 0xff in an undefined address
             {
-                DATA[i] = (Byte)0xff;
+                DATA[i] = 0xff;
             }
 
             this.ParseFile();
@@ -38,34 +34,32 @@ namespace BootLoader
 
         private void ParseFile()
         {
-            string text1;
-            StreamReader reader1;
-            int i, data_sz, num_data_bytes, j;
+            string line;
+            StreamReader reader;
+            int i, data_sz, address, j;
             string hex_s=null, etype=null;
 
-            text1 = null;
-
-            reader1 = this.stream;
-            reader1.BaseStream.Seek(0, System.IO.SeekOrigin.Begin);          // rewind to the beginning
-            text1 = (string)reader1.ReadLine();
-            while (text1 != null)
+            reader = this.stream;
+            reader.BaseStream.Seek(0, System.IO.SeekOrigin.Begin);          // rewind to the beginning
+            line = reader.ReadLine();
+            while (line != null)
             {
-                data_sz = Int32.Parse(text1.Substring(1, 2), NumberStyles.HexNumber);   // ":02xx" describes size of data
-                num_data_bytes = Int32.Parse(text1.Substring(3, 4), NumberStyles.HexNumber); // starting address on same line
+                data_sz = Int32.Parse(line.Substring(1, 2), NumberStyles.HexNumber);   // ":02xx" describes size of data
+                address = Int32.Parse(line.Substring(3, 4), NumberStyles.HexNumber); // starting address on same line
 
-                etype = text1.Substring(7, 2);                              // "00" is valid hex data, ignoring "01" and all others.
+                etype = line.Substring(7, 2);                              // "00" is valid hex data, ignoring "01" and all others.
                 if (String.Compare(etype, "00") == 0)
                 {
-                    hex_s = text1.Substring(9, data_sz * 2);                  // data chunck in file. Remember 2-chars per byte format
+                    hex_s = line.Substring(9, data_sz * 2);                  // data chunck in file. Remember 2-chars per byte format
                     j = 0;
 
                     for (i = 0; i < hex_s.Length; i += 2)                     // two human-asciiitems per byte, i.e. "00", "01", ..."ff"
                     {
-                        DATA[num_data_bytes+j] = Convert.ToByte( Int32.Parse(hex_s.Substring(i, 2), NumberStyles.HexNumber));
+                        DATA[address+j] = Convert.ToByte( Int32.Parse(hex_s.Substring(i, 2), NumberStyles.HexNumber));
                         j++;
                     }
                  }
-                text1 = (string)reader1.ReadLine();
+                line = reader.ReadLine();
             }
 
             // start bootloader packet is inherently included in hex file.
@@ -79,45 +73,43 @@ namespace BootLoader
 
         private void setMaxAddress()
         {
-            string text1;
-            StreamReader reader1;
-            int num_data_bytes;
+            string line;
+            StreamReader reader;
+            int address;
             string addr;
             string etype = null;
             addr = null;
-            reader1 = this.stream;
-            reader1.BaseStream.Seek(0, System.IO.SeekOrigin.Begin);          // rewind to the beginning
-            text1 = (string)reader1.ReadLine();
-            while (text1 != null)
+            reader = this.stream;
+            reader.BaseStream.Seek(0, System.IO.SeekOrigin.Begin);          // rewind to the beginning
+            line = reader.ReadLine();
+            while (line != null)
             {
-                etype = text1.Substring(7, 2);                              // "00" is valid hex data, ignoring "01" and all others.
+                etype = line.Substring(7, 2);                              // "00" is valid hex data, ignoring "01" and all others.
                 if (String.Compare(etype, "00") == 0)
                 {
-                    int data_sz = Int32.Parse(text1.Substring(1, 2), NumberStyles.HexNumber);
-                    addr = text1.Substring(3, 4);                     // starting address of the record
-                    num_data_bytes = Int32.Parse(addr, NumberStyles.HexNumber);
-                    if (num_data_bytes >= this.MAX_ADDRESS)
+                    int data_sz = Int32.Parse(line.Substring(1, 2), NumberStyles.HexNumber);
+                    addr = line.Substring(3, 4);                     // starting address of the record
+                    address = Int32.Parse(addr, NumberStyles.HexNumber);
+                    if (address >= this.MAX_ADDRESS)
                     {
-                        this.MAX_ADDRESS = num_data_bytes + data_sz;
+                        this.MAX_ADDRESS = address + data_sz;
                     }
                 }
-                text1 = (string)reader1.ReadLine();
+                line = reader.ReadLine();
             }
         }
 
         public byte[] getNextPacketData()
         {
             this.INDEX++;
-            byte[] buffer1 = this.getPacketData(this.INDEX - 1);
-            return buffer1;
+            return this.getPacketData(this.INDEX - 1);
         }
 
         public byte[] getPacketData(int index)
         {
             int i;
-            byte[] buffer1 = null;
-            buffer1 = new byte[this.BLOCK_SIZE];
-            byte[] buffer2;
+            byte[] packet = new byte[this.BLOCK_SIZE];
+            byte[] result;
             int address;
 
 
@@ -125,7 +117,7 @@ namespace BootLoader
             if (index > addr_size)
             {
                 this.INDEX = 0;
-                buffer2 = null;
+                result = null;
 
             } else {
                 for (i = 0; i < this.BLOCK_SIZE; i++)
@@ -133,16 +125,16 @@ namespace BootLoader
                     address = (index * this.BLOCK_SIZE) + i;
                     try
                     {
-                        buffer1[i] = DATA[address];
+                        packet[i] = DATA[address];
                     }
                     catch (IndexOutOfRangeException)
                     {
-                        buffer1[i] = 0xff;
+                        packet[i] = 0xff;
                     }
                 }
-            buffer2 = buffer1;
+            result = packet;
             }
-            return buffer2;
+            return result;
         }
 
         // build a packet of BLOCK_SIZE bytes padded with 0xff, cp the four saved bytes from
@@ -150,24 +142,21 @@ namespace BootLoader
         public byte[] getStartPacketData()
         {
             int i;
-            byte[] buffer1 = null;
-            buffer1 = new byte[this.BLOCK_SIZE];
+            byte[] packet = new byte[this.BLOCK_SIZE];
 
             for (i = 0; i < this.BLOCK_SIZE; i++)
             {
-                buffer1[i] = 0xff;
+                packet[i] = 0xff;
             }
 
             // four bytes, starting at position 60
-            Array.Copy(this.START_DATA, 0, buffer1, 60, 4);
-            byte[] buffer2 = buffer1;
-            return buffer2;
+            Array.Copy(this.START_DATA, 0, packet, 60, 4);
+            return packet;
         }
 
         public byte[] getDATA()
         {
-            byte[] buffer1 = this.DATA;
-            return buffer1;
+            return this.DATA;
         }
 
         // returns the number of misses (count of mismatched elements.)
@@ -185,8 +174,7 @@ namespace BootLoader
                 if (DATA[i] != data[i])
                     misses++;
 
-            int i2 = misses;
-            return i2;
+            return misses;
         }
     }
 }
