@@ -160,7 +160,7 @@ namespace BootLoader
             percent = 5;
             bw.ReportProgress(percent, "Erasing");
 
-            UInt16 ADDRESS = (UInt16)(BLOCK * BLOCK_SIZE);
+            UInt16 ERASE_SIZE = (UInt16)(BLOCK * BLOCK_SIZE);
             tmp = HIGH;
             tmp <<= 8;
             tmp |= LOW;
@@ -179,10 +179,10 @@ namespace BootLoader
                     ADDR = 0;
                     cycle = false;
                 }
-                if (START >= ADDRESS)
+                if (START >= ERASE_SIZE)
                 {
                     ADDR = START;
-                    START -= ADDRESS;
+                    START -= ERASE_SIZE;
 
                 }
                 else
@@ -408,7 +408,6 @@ namespace BootLoader
         {
             int rxbytes = 0;
             int status = 0;
-            Exception exp;
 
             int check = 0;
 
@@ -472,13 +471,12 @@ namespace BootLoader
             }
             catch (Exception e1)
             {
-                exp = e1;
                 check = 1;      // nothing compared: not verified
                 log(null, 0, "KONTROLA CHYBA ->");
                 log(tmp_packet, (tmp_packet == null) ? 0 : tmp_packet.Length, "KONTROLA CHYBA PRECTENO: ");
                 tmp_packet = hex.getDATA();
                 log(tmp_packet, tmp_packet.Length, "KONTROLA CHYBA v DATA: ");
-                log(null, 0, "KONTROLA CHYBA EXCEPTION ->" + exp.Message);
+                log(null, 0, "KONTROLA CHYBA EXCEPTION ->" + e1.Message);
             }
 
 
@@ -539,13 +537,6 @@ namespace BootLoader
 
             int tmp_l;
 
-            Exception test1 = null;
-            Exception test2 = null;
-            Exception test3 = null;
-
-
-            tmp = null;
-
 
             log(null, 0, "DEBUG_DLE - START");
             log(null, 0, "DEBUG_DLE - VSTUP POLE O DELCE: " + Convert.ToString(length));
@@ -565,9 +556,8 @@ namespace BootLoader
             }
             catch (Exception e1)
             {
-                test1 = e1;
                 log(null, 0, "DEBUG_DLE - CHYBA V METODE HLEDANI KONTROLNICH ZNAKU");
-                log(null, 0, "DEBUG_DLE - EXCEPTION: " + test1.Message);
+                log(null, 0, "DEBUG_DLE - EXCEPTION: " + e1.Message);
 
             }
             // END hledani kontrolky
@@ -580,9 +570,8 @@ namespace BootLoader
             }
             catch (Exception e2)
             {
-                test2 = e2;
                 log(null, 0, "DEBUG_DLE - CHYBA V ZAKLADANI POMOCNEHO POLE: " + Convert.ToString(length + j));
-                log(null, 0, "DEBUG_DLE - EXCEPTION: " + test2.Message);
+                log(null, 0, "DEBUG_DLE - EXCEPTION: " + e2.Message);
 
             }
 
@@ -615,9 +604,8 @@ namespace BootLoader
             }
             catch (Exception e3)
             {
-                test3 = e3;
                 log(null, 0, "DEBUG_DLE - CHYBA V PREVODU - POZICE: " + Convert.ToString(tmp_l));
-                log(null, 0, "DEBUG_DLE - EXCEPTION: " + test3.Message);
+                log(null, 0, "DEBUG_DLE - EXCEPTION: " + e3.Message);
 
             }
             return tmp;
@@ -632,19 +620,12 @@ namespace BootLoader
 
             int I;
 
-            int sec_index = 0;
+            int dle_count = 0;
             int first_index = 0;
 
             int position;
 
-            Exception test2 = null;
-            Exception test3 = null;
-            Exception test4 = null;
-            Exception test5 = null;
-
-
             position = 0;
-            tmp = null;
 
             log(null, 0, "DEBUG_CLEAN - START");
             log(null, 0, "DEBUG_CLEAN - VSTUP POLE O DELCE: " + Convert.ToString(length));
@@ -667,9 +648,8 @@ namespace BootLoader
 
             catch (Exception e5)
             {
-                test5 = e5;
                 log(null, 0, "DEBUG_CLEAN - CHYBA V METODE HLEDANI 0F ZNAKU");
-                log(null, 0, "DEBUG_CLEAN - EXCEPTION: " + test5.Message);
+                log(null, 0, "DEBUG_CLEAN - EXCEPTION: " + e5.Message);
                 MessageBox.Show("NASTALA CHYBA 2 - UKONCETE PROGRAM A LOG ODESLETE PROSIM EMAILEM K ANALYZE...");
 
             }
@@ -692,7 +672,7 @@ namespace BootLoader
                     if (((packet[I] == 0x0F) || (packet[I] == 0x04) || (packet[I] == 0x05)) && (previous == 0x05))
                     {
                         // Tady existuje KONTROLA
-                        sec_index = sec_index + 1;
+                        dle_count = dle_count + 1;
                     }
                     previous = (previous == 0x05) ? (byte)0x00 : packet[I];   // an escaped byte escapes nothing
                 }
@@ -700,25 +680,23 @@ namespace BootLoader
             }
             catch (Exception e4)
             {
-                test4 = e4;
                 log(null, 0, "DEBUG_CLEAN - CHYBA V METODE HLEDANI KONTROLNICH ZNAKU");
-                log(null, 0, "DEBUG_CLEAN - EXCEPTION: " + test4.Message);
+                log(null, 0, "DEBUG_CLEAN - EXCEPTION: " + e4.Message);
                 MessageBox.Show("NASTALA CHYBA 1 - UKONCETE PROGRAM A LOG ODESLETE PROSIM EMAILEM K ANALYZE...");
 
             }
             // END hledani kontrolky            
 
-            log(null, 0, "DEBUG_CLEAN - POCET KONTROLNICH ZNAKU: " + Convert.ToString(sec_index));
+            log(null, 0, "DEBUG_CLEAN - POCET KONTROLNICH ZNAKU: " + Convert.ToString(dle_count));
 
             try
             {
-                tmp = new byte[length - sec_index - 3 - first_index];
+                tmp = new byte[length - dle_count - 3 - first_index];
             }
             catch (Exception e2)
             {
-                test2 = e2;
-                log(null, 0, "DEBUG_CLEAN - CHYBA V ZAKLADANI POMOCNEHO POLE: " + Convert.ToString(length + sec_index));
-                log(null, 0, "DEBUG_CLEAN - EXCEPTION: " + test2.Message);
+                log(null, 0, "DEBUG_CLEAN - CHYBA V ZAKLADANI POMOCNEHO POLE: " + Convert.ToString(length + dle_count));
+                log(null, 0, "DEBUG_CLEAN - EXCEPTION: " + e2.Message);
                 MessageBox.Show("NASTALA CHYBA 2 - UKONCETE PROGRAM A LOG ODESLETE PROSIM EMAILEM K ANALYZE...");
 
             }
@@ -753,9 +731,8 @@ namespace BootLoader
             }
             catch (Exception e3)
             {
-                test3 = e3;
                 log(null, 0, "DEBUG_CLEAN - CHYBA V PREVODU - POZICE: " + Convert.ToString(tmp_l));
-                log(null, 0, "DEBUG_CLEAN - EXCEPTION: " + test3.Message);
+                log(null, 0, "DEBUG_CLEAN - EXCEPTION: " + e3.Message);
                 MessageBox.Show("NASTALA CHYBA 3 - UKONCETE PROGRAM A LOG ODESLETE PROSIM EMAILEM K ANALYZE...");
 
             }
