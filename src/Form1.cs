@@ -206,7 +206,6 @@ namespace pridabex
 
         private void button1_Click(object sender, EventArgs e)
         {
-            System.NullReferenceException tmp = null;
             String comPort = null;
 
             flowLayoutPanel1.Controls.Clear();
@@ -216,9 +215,7 @@ namespace pridabex
             try {
                 flowLayoutPanel1.Controls.Add(new ThreadBootComponent(comPort));
             }
-            catch (NullReferenceException ex) {
-                tmp = ex;
-                String myEx = ex.Message;
+            catch (NullReferenceException) {
                 MessageBox.Show("Any connected device detected...");
                 return;
             }
@@ -236,9 +233,8 @@ namespace pridabex
         {
             ThreadBootComponent tCmp = null;
             System.Collections.IEnumerator enumerator = null;
-            Object tmpObj = null;
 
-            if (processRunning > (1)) {
+            if (processRunning > 1) {
                 return;
             }
 
@@ -248,8 +244,7 @@ namespace pridabex
 
 
             while (enumerator.MoveNext()) {
-                tmpObj = enumerator.Current;
-                tCmp = (ThreadBootComponent)tmpObj;
+                tCmp = (ThreadBootComponent)enumerator.Current;
 
                 if (tCmp.isDone()) {
                     continue;
@@ -263,7 +258,7 @@ namespace pridabex
                     continue;
                 }
 
-                if (processRunning > (1)) {
+                if (processRunning > 1) {
                     break;
                 }
 
@@ -311,15 +306,12 @@ namespace pridabex
         {
             ThreadBootComponent tCmp = null;
             System.Collections.IEnumerator enumerator = null;
-            Object tmp = null;
             processRunning = 0; processFinished = 0; processWaiting = 0; processDone = 0;
 
             enumerator = flowLayoutPanel1.Controls.GetEnumerator();
 
             while (enumerator.MoveNext()) {
-                tmp = enumerator.Current;
-
-                tCmp = (ThreadBootComponent)tmp;
+                tCmp = (ThreadBootComponent)enumerator.Current;
 
                 if (tCmp.isRunning())
                     processRunning++;
@@ -352,15 +344,15 @@ namespace pridabex
 
             if (openFileDialog1.ShowDialog() == DialogResult.OK) {
                 m_hexFile = openFileDialog1.FileName;
-                if (m_hexFile.Length > (35)) {
+                if (m_hexFile.Length > 35) {
                     tmpStr = "";
 
-                    for (int i = 0; i < (3); i++)
+                    for (int i = 0; i < 3; i++)
                         tmpStr = tmpStr + m_hexFile[i];
 
                     tmpStr += "......";
 
-                    for (int i = 0; i < (25); i++)
+                    for (int i = 0; i < 25; i++)
                         tmpStr = tmpStr + m_hexFile[m_hexFile.Length - 25 + i];
 
                     label1.Text = tmpStr;

@@ -163,26 +163,18 @@ namespace pridabex
 
         private void backgroundWorker1_DoWork(object sender, DoWorkEventArgs e)
         {
-            Exception runException = null;
-            Exception runException2 = null;
-            Exception runException3 = null;
-
             System.Threading.Thread.Sleep(100);
 
             try {
                 create_instance_and_run();
             }
-            catch (Exception ex) {
-                runException = ex;
-                String myEx = ex.Message;
+            catch (Exception) {
                 System.Threading.Thread.Sleep(300);
 
                 try {
                     create_instance_and_run();
                 }
-                catch (Exception ex2) {
-                    runException2 = ex2;
-                    String myEx2 = ex2.Message;
+                catch (Exception) {
                     System.Threading.Thread.Sleep(600);
 
 
@@ -190,9 +182,6 @@ namespace pridabex
                         create_instance_and_run();
                     }
                     catch (Exception ex3) {
-                        runException3 = ex3;
-                        String myEx3 = ex3.Message;
-
                         MessageBox.Show("ERROR init btl thread after 3 times...("
                             + serial.Text + "): " + ex3.Message);
                         status.Text = "FAILED init";
@@ -207,10 +196,9 @@ namespace pridabex
 
         private void create_instance_and_run()
         {
-            BootLoader.BootLoaderClass l = null;
             BOOT_STATE = -200;
-            l = new BootLoader.BootLoaderClass(backgroundWorker1, input_stream, serial.Text);
-            BOOT_STATE = l.Run();
+            BootLoader.BootLoaderClass bootLoader = new BootLoader.BootLoaderClass(backgroundWorker1, input_stream, serial.Text);
+            BOOT_STATE = bootLoader.Run();
         }
 
         private void backgroundWorker1_ProgressChanged(object sender, ProgressChangedEventArgs e)
