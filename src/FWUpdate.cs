@@ -69,16 +69,16 @@ namespace pridabex
 
 
         public bool isNewestFile(string fileName) {
-            string[] data1 = null, data2 = null;
+            string[] newestParts = null, parts = null;
 
             if (newestFileName == null)
                 return false;
 
             try {
-                data1 = newestFileName.Split(new char[] { '_', '.' });
-                data2 = fileName.Split(new char[] { '_', '.' });
+                newestParts = newestFileName.Split(new char[] { '_', '.' });
+                parts = fileName.Split(new char[] { '_', '.' });
 
-                if (data1.Length != 6) {
+                if (newestParts.Length != 6) {
                     log.WriteLine(" - FW ERROR length1 isNewestFile: ");
                     log.WriteLine(" - FW DATA1: " + newestFileName);
                     log.WriteLine(" - FW DATA2: " + fileName);
@@ -87,7 +87,7 @@ namespace pridabex
                     return false;
                 }
 
-                if (data2.Length != 6) {
+                if (parts.Length != 6) {
                     log.WriteLine(" - FW ERROR length2 isNewestFile: ");
                     log.WriteLine(" - FW DATA1: " + newestFileName);
                     log.WriteLine(" - FW DATA2: " + fileName);
@@ -97,7 +97,7 @@ namespace pridabex
                     return false;
                 }
 
-                if (data1[0] != data2[0]) {
+                if (newestParts[0] != parts[0]) {
                     log.WriteLine(" - FW ERROR compare 0 isNewestFile: ");
                     log.WriteLine(" - FW DATA1: " + newestFileName);
                     log.WriteLine(" - FW DATA2: " + fileName);
@@ -105,7 +105,7 @@ namespace pridabex
                     error = 2;
                     return false;
                 }
-                if (data1[1] != data2[1]) {
+                if (newestParts[1] != parts[1]) {
                     log.WriteLine(" - FW ERROR compare 1 isNewestFile: ");
                     log.WriteLine(" - FW DATA1: " + newestFileName);
                     log.WriteLine(" - FW DATA2: " + fileName);
@@ -114,13 +114,13 @@ namespace pridabex
                     return false;
                 }
 
-                int fileVersion, myVersion;
-                fileVersion = Convert.ToInt32(data2[2]);
-                myVersion = Convert.ToInt32(data1[2]);
+                int fileVersion, newestVersion;
+                fileVersion = Convert.ToInt32(parts[2]);
+                newestVersion = Convert.ToInt32(newestParts[2]);
 
-                W_CRC = Convert.ToInt16(data1[4]);
+                W_CRC = Convert.ToInt16(newestParts[4]);
 
-                if (myVersion > fileVersion) {
+                if (newestVersion > fileVersion) {
                     log.WriteLine(" - FW isNewestFile - is NEWEST on web!");
                     log.Flush();
                     return true;
@@ -162,13 +162,12 @@ namespace pridabex
 
         public bool setNewestFile(string fileName) {
             int version, tmpVersion;
-            string[] range, tmpRange = null;
-            int rangeIndex;
-            string myDate;
-            string tmp = null;
+            string[] parts, fileParts = null;
+            int versionIndex;
+            string newestName;
 
-            range = fileName.Split(new char[] { '_', '.' });
-            if (range.Length != 6) {
+            parts = fileName.Split(new char[] { '_', '.' });
+            if (parts.Length != 6) {
                 log.WriteLine(" - FW ERROR setNewestFile: ");
                 log.WriteLine(" - FW DATA: " + fileName);
                 log.Flush();
@@ -179,41 +178,40 @@ namespace pridabex
             if (fileList == null)
                 return false;
 
-            rangeIndex = 2;
+            versionIndex = 2;
             tmpVersion = 0;
             version = 0;
-            myDate = null;
+            newestName = null;
 
 
 
 
 
-            foreach (string files in fileList) {
+            foreach (string file in fileList) {
                 try {
-                    tmp = files;
-                    tmpRange = files.Split(new char[] { '_', '.' });
+                    fileParts = file.Split(new char[] { '_', '.' });
                 }
                 catch (Exception e) {
                     log.WriteLine(" - FW ERROR split in setNewestFile: " + e);
                     log.Flush();
                 }
 
-                if (tmpRange.Length != 6)
+                if (fileParts.Length != 6)
                     continue;
 
-                if (tmpRange[3].CompareTo(range[3]) != 0) {
+                if (fileParts[3].CompareTo(parts[3]) != 0) {
                     continue;
                 }
-                if (tmpRange[1].CompareTo(range[1]) != 0) {
+                if (fileParts[1].CompareTo(parts[1]) != 0) {
                     continue;
                 }
 
-                if (tmpRange[0].CompareTo(range[0]) != 0) {
+                if (fileParts[0].CompareTo(parts[0]) != 0) {
                     continue;
                 }
 
                 try {
-                    tmpVersion = Convert.ToInt32(tmpRange[rangeIndex]);
+                    tmpVersion = Convert.ToInt32(fileParts[versionIndex]);
                 }
                 catch (Exception e) {
                     log.WriteLine(" - FW ERROR toInt in setNewestFile: " + e);
@@ -222,18 +220,18 @@ namespace pridabex
 
                 if (tmpVersion > version) {
                     version = tmpVersion;
-                    myDate = tmp;
+                    newestName = file;
                 }
 
                 continue;
             }
 
-            if (myDate == null) {
+            if (newestName == null) {
                 error = 7;
                 return false;
             }
 
-            newestFileName = myDate;
+            newestFileName = newestName;
 
             return true;
         }
@@ -241,7 +239,7 @@ namespace pridabex
 
         public System.IO.StreamReader getNewestDecodedDataStream() {
             int input;
-            System.IO.StreamReader streamReader, retStream;
+            System.IO.StreamReader streamReader;
             int checkSum;
 
             Uri u = null;
@@ -269,8 +267,7 @@ namespace pridabex
                 P_CRC = checkSum;
 
                 memStream.Seek(0, System.IO.SeekOrigin.Begin);
-                retStream = new System.IO.StreamReader(memStream);
-                return retStream;
+                return new System.IO.StreamReader(memStream);
             }
             catch (Exception ex) {
                 log.WriteLine(" - FTP: ERROR in FWUpdate::getNewestDecodedDataStream: " + ex.Message);
